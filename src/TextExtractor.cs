@@ -4,6 +4,7 @@ using System.Reflection;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using SixLabors.ImageSharp;
 
 namespace DalraRa.Utilities;
 using global::Tesseract;
@@ -133,10 +134,10 @@ public class TextExtractor
 					var pointer = renderedPage.Pointer;
 					// The wrapped image reads the rendered page's native buffer in place, so it
 					// must be disposed before renderedPage; the nested using blocks keep that
-					// order. The buffer is treated as Bgra32, four bytes per pixel, Width*Height
-					// pixels long.
+					// order. The buffer is treated as Bgra32, four bytes per pixel, so its size in
+					// bytes is Width*Height*4.
 					var image = SixLabors.ImageSharp.Image.WrapMemory<SixLabors.ImageSharp.PixelFormats.Bgra32>(
-						pointer.ToPointer(), renderedPage.Width * renderedPage.Height,
+						pointer.ToPointer(), renderedPage.Width * renderedPage.Height * 4,
 						renderedPage.Width, renderedPage.Height);
 					using (image)
 					{
@@ -274,7 +275,7 @@ public class TextExtractor
 				using var memoryStream = new MemoryStream();
 				var image = SixLabors.ImageSharp.Image.WrapMemory<SixLabors.ImageSharp.PixelFormats.Bgra32>(
 					renderedPage.Pointer.ToPointer(),
-					renderedPage.Width * renderedPage.Height, renderedPage.Width, renderedPage.Height);
+					renderedPage.Width * renderedPage.Height * 4, renderedPage.Width, renderedPage.Height);
 				using (image)
 				{
 					// Tesseract cannot take the ImageSharp image directly, so the page is encoded
