@@ -55,8 +55,10 @@ public class DocumentGeneratorTests
       using var files = new TestFiles();
       _documentGenerator.MaximizeImage(Png(files, "wide.png", 4000, 3000, Color.Red), 1000);
       _documentGenerator.MaximizeImage(Png(files, "tall.png", 1500, 3000, Color.Red), 1000);
-      Assert.Equal((1000, 750), (Image.Identify(files["wide.png"]).Width, Image.Identify(files["wide.png"]).Height));
-      Assert.Equal((500, 1000), (Image.Identify(files["tall.png"]).Width, Image.Identify(files["tall.png"]).Height));
+      var wide = Image.Identify(files["wide.png"]);
+      var tall = Image.Identify(files["tall.png"]);
+      Assert.Equal((1000, 750), (wide.Width, wide.Height));
+      Assert.Equal((500, 1000), (tall.Width, tall.Height));
    }
 
    [Fact]
