@@ -17,13 +17,13 @@ namespace DalraRa.Utilities {
         private static async Task<string[]> Search(
                 string apiEndpoint, string apiKey, string queryString) {
             try {
-                var httpClient = new HttpClient {
+                using var httpClient = new HttpClient {
                     DefaultRequestHeaders = {
                         { "Ocp-Apim-Subscription-Key", apiKey },
                         { "Accept-Language", "de-CH, fr-CH, it-CH" },
                     },
                 };
-                var httpResponseMessage =
+                using var httpResponseMessage =
                         await httpClient.GetAsync(apiEndpoint + queryString);
                 if(!httpResponseMessage.IsSuccessStatusCode) {
                     Logger.Current.WriteLine(

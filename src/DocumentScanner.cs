@@ -153,14 +153,17 @@ namespace DalraRa.Utilities {
                 var fileNames = new List<string>();
                 Task.Run(async () => {
                     await foreach(var img in scanController.Scan(options)) {
-                        // Files are numbered from 1 in scan order, e.g. scan.png gives scan1.png,
-                        // scan2.png; existing files with those names are overwritten.
-                        var fileName2 = FormattableString.Invariant(
-                                $"{fileNameWithoutExtension}{fileNames.Count + 1}{extension}");
-                        img.Save(Path.Combine(folderName, fileName2), imageFileFormat);
-                        // The name is added only after a successful save, so the count drives the
-                        // next number and the result lists only written files.
-                        fileNames.Add(fileName2);
+                        using(img) {
+                            // Files are numbered from 1 in scan order, e.g. scan.png gives
+                            // scan1.png, scan2.png; existing files with those names are
+                            // overwritten.
+                            var fileName2 = FormattableString.Invariant(
+                                    $"{fileNameWithoutExtension}{fileNames.Count + 1}{extension}");
+                            img.Save(Path.Combine(folderName, fileName2), imageFileFormat);
+                            // The name is added only after a successful save, so the count drives
+                            // the next number and the result lists only written files.
+                            fileNames.Add(fileName2);
+                        }
                     }
                 }).Wait();
                 return fileNames.ToArray();

@@ -231,7 +231,7 @@ public class TextExtractor
 					new TesseractEngine(GetTessDataFolder(), string.Join('+', TesseractLanguageCodes), EngineMode.LstmOnly);
 				using var page = engine.Process(image);
 				var lines = new List<string>();
-				var iter = page.GetIterator();
+				using var iter = page.GetIterator();
 				// Walks the result block by block; each entry of the returned array is one trimmed
 				// text block, not one line. The loop stops once the iterator is no longer at the
 				// start of a block, including when the page has no blocks.

@@ -30,7 +30,7 @@ namespace NAPS2.Images
    /// <summary>
    /// A scanned page.
    /// </summary>
-   public class ProcessedImage
+   public class ProcessedImage : IDisposable
    {
       private readonly Image _image;
 
@@ -64,6 +64,11 @@ namespace NAPS2.Images
                }
                break;
          }
+      }
+
+      public void Dispose()
+      {
+         _image.Dispose();
       }
    }
 
