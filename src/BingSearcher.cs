@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace DalraRa.Utilities {

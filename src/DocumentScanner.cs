@@ -2,7 +2,6 @@ using NAPS2.Images;
 using NAPS2.Images.ImageSharp;
 using NAPS2.Scan;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Runtime.InteropServices;
 

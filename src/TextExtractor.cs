@@ -1,7 +1,5 @@
-using System.ComponentModel.Design;
 using System.IO;
 using System.Reflection;
-using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using SixLabors.ImageSharp;
