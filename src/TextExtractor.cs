@@ -129,13 +129,12 @@ public class TextExtractor
 				{
 					using var page = document.GetPage(pageIndex);
 					using var renderedPage = page.Render(PdfHelper.GetDefaultConfiguration(page));
-					var pointer = renderedPage.Pointer;
 					// The wrapped image reads the rendered page's native buffer in place, so it
 					// must be disposed before renderedPage; the nested using blocks keep that
 					// order. The buffer is treated as Bgra32, four bytes per pixel, so its size in
 					// bytes is Width*Height*4.
 					var image = SixLabors.ImageSharp.Image.WrapMemory<SixLabors.ImageSharp.PixelFormats.Bgra32>(
-						pointer.ToPointer(), renderedPage.Width * renderedPage.Height * 4,
+						renderedPage.Pointer.ToPointer(), renderedPage.Width * renderedPage.Height * 4,
 						renderedPage.Width, renderedPage.Height);
 					using (image)
 					{
@@ -143,8 +142,7 @@ public class TextExtractor
 
 						for (var index = 0; index < pageResults.Length; index++)
 						{
-							var pageResult = pageResults[index];
-							results.Add(pageResult);
+							results.Add(pageResults[index]);
 						}
 					}
 				}
@@ -213,8 +211,7 @@ public class TextExtractor
 	public static string GetTessDataFolder()
 	{
 		var assemblyLocation = Assembly.GetExecutingAssembly().Location;
-		var folder = Path.GetDirectoryName(assemblyLocation);
-		return folder;
+		return Path.GetDirectoryName(assemblyLocation);
 	}
 
 	[ComVisible(true)]
@@ -264,8 +261,7 @@ public class TextExtractor
 			using var ocrEngine = new TesseractEngine(GetTessDataFolder(), string.Join('+', TesseractLanguageCodes), EngineMode.LstmOnly);
 
 			using var document = DtronixPdf.PdfDocument.Load(pdfPath);
-			var pageCount = document.Pages;
-			for (var pageIndex = 0; pageIndex < pageCount; pageIndex++)
+			for (var pageIndex = 0; pageIndex < document.Pages; pageIndex++)
 			{
 				using var page = document.GetPage(pageIndex);
 				using var renderedPage = page.Render(PdfHelper.GetDefaultConfiguration(page));
