@@ -225,19 +225,19 @@ public class TextExtractor
 				using var engine =
 					new TesseractEngine(GetTessDataFolder(), string.Join('+', TesseractLanguageCodes), EngineMode.LstmOnly);
 				using var page = engine.Process(image);
-				var lines = new List<string>();
+				var blockTexts = new List<string>();
 				using var iter = page.GetIterator();
 				// Walks the result block by block; each entry of the returned array is one trimmed
 				// text block, not one line. The loop stops once the iterator is no longer at the
 				// start of a block, including when the page has no blocks.
 				while (iter.IsAtBeginningOf(PageIteratorLevel.Block))
 				{
-					var lineText = iter.GetText(PageIteratorLevel.Block);
-					lines.Add(lineText.Trim());
+					var blockText = iter.GetText(PageIteratorLevel.Block);
+					blockTexts.Add(blockText.Trim());
 					iter.Next(PageIteratorLevel.Block);
 				}
 
-				return lines.ToArray();
+				return blockTexts.ToArray();
 			}
 		}
 		catch (Exception exception)
@@ -280,8 +280,8 @@ public class TextExtractor
 
 				using (var ocrImage = Pix.LoadFromMemory(memoryStream.ToArray()))
 				{
-					using var page2 = ocrEngine.Process(ocrImage);
-					results.Add(page2.GetText().Trim());
+					using var ocrPage = ocrEngine.Process(ocrImage);
+					results.Add(ocrPage.GetText().Trim());
 				}
 			}
 
