@@ -141,11 +141,11 @@ namespace DalraRa.Utilities
       {
          float width = Width - 2.0F * Margin;
          float height = Height - 2.0F * Margin;
-         float upperScale = width / imageWidth;
-         float lowerScale = height / imageHeight;
+         float widthScale = width / imageWidth;
+         float heightScale = height / imageHeight;
          // The smaller scale wins so both sides fit. For a 1000 x 2000 image on A4: width scale
          // about 0.538, height scale about 0.393, so 0.393 is used.
-         float scale = Math.Min(upperScale, lowerScale);
+         float scale = Math.Min(widthScale, heightScale);
          return new float[] { scale * imageWidth, 0.0F, 0.0F, scale * imageHeight,
             Margin, this.Height - Margin - scale * imageHeight };
       }
@@ -153,9 +153,9 @@ namespace DalraRa.Utilities
       public void InsertPageObject(MyPdfPageObject myPdfPageObject)
       {
          // Only objects created by this page's GetNewImageObject may be inserted.
-         foreach (var myPdfPageObject1 in _myPdfPageObjects)
+         foreach (var createdPageObject in _myPdfPageObjects)
          {
-            if (myPdfPageObject == myPdfPageObject1)
+            if (myPdfPageObject == createdPageObject)
             {
                fpdf_edit.FPDFPageInsertObject(_fPdfPageT!, myPdfPageObject.FpdfPageobjectT);
                return;
