@@ -61,7 +61,7 @@ public class MyPdfPageObject
    {
       // Each page object owns at most one bitmap, which it disposes.
       if (_myPdfBitmap != null) throw new ApplicationException
-         ($"Cannot get a new bitmap from a page object because the page object already contains{' '}" +
+         ("Cannot get a new bitmap from a page object because the page object already contains " +
           "a bitmap.");
       _myPdfBitmap = new MyPdfBitmap(image);
       return _myPdfBitmap;
@@ -71,7 +71,7 @@ public class MyPdfPageObject
    {
       // Accepts only the bitmap this object created, so ownership and disposal stay in one place.
       if (myPdfBitmap != _myPdfBitmap) throw new ApplicationException
-         ($"Cannot set a bitmap for a page object because the bitmap was not{' '}" +
+         ("Cannot set a bitmap for a page object because the bitmap was not " +
             "obtained from the page object.");
       // A null page list with count 0 is passed, so no pages are reloaded.
       if (fpdf_edit.FPDFImageObjSetBitmap(null, default,
