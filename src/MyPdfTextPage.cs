@@ -56,12 +56,12 @@ public class MyPdfTextPage
          int charCount = this.CharCount;
          if (charCount < 0) throw new ApplicationException("A negative character count is not expected for the text of a page.");
          // One extra slot leaves room for the terminating null that PDFium writes.
-         ushort[] arrayUshort = new ushort[charCount + 1];
+         ushort[] codeUnits = new ushort[charCount + 1];
          // The capacity is the number of code units written, including the terminating null.
-         StringBuilder text = new(fpdf_text.FPDFTextGetText(_fPdfTextPageT!, 0, charCount, ref arrayUshort[0]));
+         StringBuilder text = new(fpdf_text.FPDFTextGetText(_fPdfTextPageT!, 0, charCount, ref codeUnits[0]));
          // The whole array is appended, so unused trailing slots add zero characters; they are
          // removed next.
-         foreach (ushort us in arrayUshort) text.Append((char)us);
+         foreach (ushort codeUnit in codeUnits) text.Append((char)codeUnit);
          while (text.Length != 0 && text[^1] == 0) text.Remove(text.Length - 1, 1);
          return text.ToString();
       }
