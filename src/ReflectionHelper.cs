@@ -26,13 +26,13 @@ public static class ReflectionHelper
       if (obj == null) throw new ApplicationException("Cannot get an instance field of a null object.");
       if (string.IsNullOrWhiteSpace(fieldName))
          throw new ApplicationException("Field name is empty when getting an instance field of an object.");
-      var memberInfo = obj.GetType()
+      var fieldInfo = obj.GetType()
          .GetField(fieldName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-      if (memberInfo == null)
+      if (fieldInfo == null)
          throw new ApplicationException($"Field \"{fieldName}\" not found in an object of type " +
             $"\"{obj.GetType().Name}\".");
       // The cast throws if the field value is not of type T; a null field value is returned as is.
-      return (T)memberInfo.GetValue(obj)!;
+      return (T)fieldInfo.GetValue(obj)!;
    }
    
    public static void SetInstanceField(object? obj, string fieldName, object? value)
@@ -40,17 +40,17 @@ public static class ReflectionHelper
       if (obj == null) throw new ApplicationException("Cannot set an instance field of a null object.");
       if (string.IsNullOrWhiteSpace(fieldName))
          throw new ApplicationException("Field name is empty when setting an instance field of an object.");
-      var memberInfo = obj.GetType()
+      var fieldInfo = obj.GetType()
          .GetField(fieldName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-      if (memberInfo == null)
+      if (fieldInfo == null)
          throw new ApplicationException($"Field \"{fieldName}\" not found in an object of type " +
             $"\"{obj.GetType().Name}\".");
       // The type must match exactly; a subclass or boxed value of a derived type is rejected,
       // although SetValue would accept it.
-      if (value != null && value.GetType() != memberInfo.FieldType) throw new ApplicationException(
-         $"Mismatch between value type {value.GetType().Name} and field type {memberInfo.FieldType.Name} " +
+      if (value != null && value.GetType() != fieldInfo.FieldType) throw new ApplicationException(
+         $"Mismatch between value type {value.GetType().Name} and field type {fieldInfo.FieldType.Name} " +
             $"when setting field {fieldName} of an object of type {obj.GetType().Name}.");
-      memberInfo.SetValue(obj, value);
+      fieldInfo.SetValue(obj, value);
    }
    
    /// <summary>
