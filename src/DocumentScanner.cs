@@ -156,12 +156,12 @@ namespace DalraRa.Utilities {
                             // Files are numbered from 1 in scan order, e.g. scan.png gives
                             // scan1.png, scan2.png; existing files with those names are
                             // overwritten.
-                            var fileName2 = FormattableString.Invariant(
+                            var numberedFileName = FormattableString.Invariant(
                                     $"{fileNameWithoutExtension}{fileNames.Count + 1}{extension}");
-                            img.Save(Path.Combine(folderName, fileName2), imageFileFormat);
+                            img.Save(Path.Combine(folderName, numberedFileName), imageFileFormat);
                             // The name is added only after a successful save, so the count drives
                             // the next number and the result lists only written files.
-                            fileNames.Add(fileName2);
+                            fileNames.Add(numberedFileName);
                         }
                     }
                 }).Wait();
