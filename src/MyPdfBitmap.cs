@@ -29,43 +29,41 @@ public class MyPdfBitmap
 
    internal MyPdfBitmap(Image<Rgba32> image)
    {
+      // Here we need (from pdfium's point of view) an AARRGGBB array.
+      var imageData = new int[image.Width * image.Height];
+      var intIndex = 0;
+      image.ProcessPixelRows(accessor =>
       {
-         // Here we need (from pdfium's point of view) an AARRGGBB array.
-         var imageData = new int[image.Width * image.Height];
-         var intIndex = 0;
-         image.ProcessPixelRows(accessor =>
+         for (int i = 0; i != accessor.Height; i++)
          {
-            for (int i = 0; i != accessor.Height; i++)
+            var pixelSpan = accessor.GetRowSpan(i);
+            for (int j = 0; j < pixelSpan.Length; j++)
             {
-               var pixelSpan = accessor.GetRowSpan(i);
-               for (int j = 0; j < pixelSpan.Length; j++)
-               {
-                  var pixel = pixelSpan[j];
-                  // Packs A, R, G, B from high byte to low byte; on a little-endian machine the
-                  // bytes land in memory as B, G, R, A, as PDFium's BGRA format needs.
-                  uint colorInt = pixel.A;
-                  colorInt <<= 8;
-                  colorInt |= pixel.R;
-                  colorInt <<= 8;
-                  colorInt |= pixel.G;
-                  colorInt <<= 8;
-                  colorInt |= pixel.B;
-                  imageData[intIndex++] = (int)colorInt;
-               }
+               var pixel = pixelSpan[j];
+               // Packs A, R, G, B from high byte to low byte; on a little-endian machine the
+               // bytes land in memory as B, G, R, A, as PDFium's BGRA format needs.
+               uint colorInt = pixel.A;
+               colorInt <<= 8;
+               colorInt |= pixel.R;
+               colorInt <<= 8;
+               colorInt |= pixel.G;
+               colorInt <<= 8;
+               colorInt |= pixel.B;
+               imageData[intIndex++] = (int)colorInt;
             }
-         });
-         // Guards against the row accessor covering a different pixel count than Width times
-         // Height.
-         if (intIndex != imageData.Length) throw new ApplicationException("Internal error.");
-         _fPdfBitmapT = fpdfview.FPDFBitmapCreateEx(image.Width, image.Height,
-            BitmapFormatBgra, IntPtr.Zero, 0)!;
-         var bufferPointer = fpdfview.FPDFBitmapGetBuffer(_fPdfBitmapT);
-         // Writes pixels contiguously, which assumes the buffer stride equals Width times 4 bytes.
-         for (int i = 0; i != image.Width * image.Height; i++)
-         {
-            Marshal.WriteInt32(bufferPointer, imageData[i]);
-            bufferPointer = IntPtr.Add(bufferPointer, 4);
          }
+      });
+      // Guards against the row accessor covering a different pixel count than Width times
+      // Height.
+      if (intIndex != imageData.Length) throw new ApplicationException("Internal error.");
+      _fPdfBitmapT = fpdfview.FPDFBitmapCreateEx(image.Width, image.Height,
+         BitmapFormatBgra, IntPtr.Zero, 0)!;
+      var bufferPointer = fpdfview.FPDFBitmapGetBuffer(_fPdfBitmapT);
+      // Writes pixels contiguously, which assumes the buffer stride equals Width times 4 bytes.
+      for (int i = 0; i != image.Width * image.Height; i++)
+      {
+         Marshal.WriteInt32(bufferPointer, imageData[i]);
+         bufferPointer = IntPtr.Add(bufferPointer, 4);
       }
    }
 
