@@ -261,7 +261,8 @@ public class TextExtractor
 			using var ocrEngine = new TesseractEngine(GetTessDataFolder(), string.Join('+', TesseractLanguageCodes), EngineMode.LstmOnly);
 
 			using var document = DtronixPdf.PdfDocument.Load(pdfPath);
-			for (var pageIndex = 0; pageIndex < document.Pages; pageIndex++)
+			var pageCount = document.Pages;
+			for (var pageIndex = 0; pageIndex < pageCount; pageIndex++)
 			{
 				using var page = document.GetPage(pageIndex);
 				using var renderedPage = page.Render(PdfHelper.GetDefaultConfiguration(page));
